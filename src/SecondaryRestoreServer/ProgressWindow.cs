@@ -102,6 +102,8 @@ namespace SecondaryRestoreServer
             progressBar1.Maximum = 9;
             // Every step blocks on child processes, so it runs off the UI thread. All control
             // access from there goes through Invoke.
+            // Invoke needs the window handle, so it is made before the thread starts.
+            CreateHandle();
             thread_ = new Thread(new ThreadStart(DoInstall));
             thread_.Start();
         }
@@ -172,9 +174,9 @@ namespace SecondaryRestoreServer
             // Settings\Temp\SecondaryRestoreServer".  Create the directory if it doesn't
             // already exist.
             string tempPath = Path.GetTempPath();
-            // GetTempPath already ends in a backslash. The returned path keeps a trailing one, so
-            // callers just append file names.
-            tempPath += "SecondaryRestoreServer\\";
+            // GetTempPath already ends in a directory separator. The returned path keeps a trailing
+            // one, so callers just append file names.
+            tempPath += "SecondaryRestoreServer" + Path.DirectorySeparatorChar;
             // This does nothing if the folder already exists, so reruns reuse the same folder and
             // log file.
             Directory.CreateDirectory(tempPath);
