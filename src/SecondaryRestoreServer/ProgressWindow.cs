@@ -325,7 +325,12 @@ namespace SecondaryRestoreServer
                 AddToLog("Waiting for all instances of VVServer.exe to exit");
                 foreach (Process p in pnames)
                 {
-                    p.WaitForExit();
+                    // WaitForExit returns at once under Mono for a process that this one did not
+                    // start, so HasExited is polled instead.
+                    while (!p.HasExited)
+                    {
+                        Thread.Sleep(500);
+                    }
                 }
             }
         }
