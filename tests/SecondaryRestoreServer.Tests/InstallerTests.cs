@@ -99,6 +99,8 @@ public sealed class InstallerTests : IDisposable
         }
         Assert.True(Directory.Exists(Path.Combine(Registry, RuntimesKey)));
         Assert.True(Directory.Exists(Path.Combine(Registry, RedistKey)));
+        // The runtime installer ran with its switches and had ended before the server started.
+        Assert.Contains("vcredist_x86 stand-in: /passive /promptrestart\nSecondaryRestoreSrv stand-in running\n", output);
         Assert.Contains("Working folder: " + Folder + "\n", output);
         Assert.Equal(new[] { "RestoreServerInstall.log", "VaultDB.cfg" },
             Directory.GetFileSystemEntries(Folder).Select(Path.GetFileName).Order());
