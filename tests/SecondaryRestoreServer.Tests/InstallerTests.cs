@@ -64,15 +64,13 @@ public sealed class InstallerTests : IDisposable
         return process.ExitCode;
     }
 
-    // The installer must show the box and wait on it; OK is pressed until it ends.
+    // The installer must show the box and wait on it; OK is pressed until it ends. The first look
+    // waits a moment: a search in the installer's first instants was seen to close its box at once.
     static void PressOkOnFatalError(Process installer)
     {
         bool shown = false;
-        for (int i = 0; i < 120 && !installer.HasExited; i++)
-        {
+        for (int i = 0; i < 120 && !installer.WaitForExit(500); i++)
             shown |= Run("xdotool", "search", "--name", "^Fatal Error$", "key", "--window", "%1", "Return") == 0;
-            Thread.Sleep(500);
-        }
         Assert.True(shown, "no Fatal Error box" +
             (installer.HasExited ? "; the installer ended: " + installer.StandardError.ReadToEnd() : ""));
         WaitForEnd(installer);
