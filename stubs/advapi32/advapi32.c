@@ -22,6 +22,8 @@ int RegOpenKeyExW(uintptr_t key, const uint16_t *sub_key, uint32_t options, int 
     if (key != HKEY_LOCAL_MACHINE)
         return ERROR_FILE_NOT_FOUND;
     n = snprintf(path, sizeof path, "%s/LocalMachine/", store ? store : "/etc/mono/registry");
+    if (n >= sizeof path)
+        return ERROR_FILE_NOT_FOUND;
     for (; *sub_key && n < sizeof path - 1; sub_key++)
         path[n++] = *sub_key == '\\' ? '/' : (char)tolower(*sub_key & 0xff);
     path[n] = 0;
