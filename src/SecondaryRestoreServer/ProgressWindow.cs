@@ -373,7 +373,9 @@ namespace SecondaryRestoreServer
 
         private void IncrementProgress()
         {
-            if (progressBar1.InvokeRequired)
+            // The form's handle is made before the worker starts, but the bar's only once the form
+            // is shown, so the form tells whether this runs off the UI thread.
+            if (InvokeRequired)
             {
                 MethodInvoker m = new MethodInvoker(IncrementProgress);
                 Invoke(m);
