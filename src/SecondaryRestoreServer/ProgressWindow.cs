@@ -99,7 +99,8 @@ namespace SecondaryRestoreServer
             InitializeComponent();
             progressBar1.Value = 0;
             progressBar1.Minimum = 0;
-            progressBar1.Maximum = 9;
+            // 13 extraction steps, whether or not VaultDB.cfg is written, and the runtime install.
+            progressBar1.Maximum = 14;
             // Every step blocks on child processes, so it runs off the UI thread. All control
             // access from there goes through Invoke.
             // Invoke needs the window handle, so it is made before the thread starts.
