@@ -40,6 +40,9 @@ namespace SecondaryRestoreServer
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern int RegOpenKeyExW(UIntPtr hKey, String subKey, UInt32 options, int sam, out UIntPtr phkResult);
 
+        [DllImport("advapi32.dll")]
+        private static extern int RegCloseKey(UIntPtr hKey);
+
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
         private static extern int RegEnumKeyW(
           UIntPtr keyBase,
@@ -252,6 +255,7 @@ namespace SecondaryRestoreServer
             {
                 return false;
             }
+            RegCloseKey(keyHandle);
             return true;
         }
 

@@ -1,7 +1,7 @@
-/* Stand-in for advapi32.dll's RegOpenKeyExW, for Linux, which has no Windows registry.
- * It opens a key of Mono's registry store, the one that Microsoft.Win32.Registry writes under
- * Mono: the folder MONO_REGISTRY_PATH names, else /etc/mono/registry, with a lower-case folder
- * for each key. Built by the installer's project as libadvapi32.so beside its exe. */
+/* Stand-in for advapi32.dll's RegOpenKeyExW and RegCloseKey, for Linux, which has no Windows
+ * registry. It opens a key of Mono's registry store, the one that Microsoft.Win32.Registry writes
+ * under Mono: the folder MONO_REGISTRY_PATH names, else /etc/mono/registry, with a lower-case
+ * folder for each key. Built by the installer's project as libadvapi32.so beside its exe. */
 #include <ctype.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -30,5 +30,11 @@ int RegOpenKeyExW(uintptr_t key, const uint16_t *sub_key, uint32_t options, int 
     if (stat(path, &st) != 0 || !S_ISDIR(st.st_mode))
         return ERROR_FILE_NOT_FOUND;
     *result = key;
+    return ERROR_SUCCESS;
+}
+
+/* RegOpenKeyExW hands back the root key itself, so there is nothing to release. */
+int RegCloseKey(uintptr_t key)
+{
     return ERROR_SUCCESS;
 }
