@@ -297,6 +297,7 @@ namespace SecondaryRestoreServer
             Process p = Process.Start(startInfo);
             // Waits for the runtime to finish installing before the server is launched.
             p.WaitForExit();
+            p.Dispose();
 
             IncrementProgress();
         }
@@ -312,6 +313,7 @@ namespace SecondaryRestoreServer
             p.Start();
             // Blocks until the server exits. This is why the window stays hidden during this call.
             p.WaitForExit();
+            p.Dispose();
             AddToLog("SecondaryRestoreSrv.exe has closed");
         }
 
@@ -336,6 +338,7 @@ namespace SecondaryRestoreServer
                     {
                         Thread.Sleep(500);
                     }
+                    p.Dispose();
                 }
             }
         }
